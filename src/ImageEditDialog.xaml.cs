@@ -136,7 +136,7 @@ namespace ClickVideoWpf
             LoadParams();
         }
 
-        private static bool IsImage(string f)
+        internal static bool IsImage(string f)
         {
             // Lowercasing first makes ".PNG" and ".png" both match.
             var ext = Path.GetExtension(f)?.ToLower();
@@ -169,6 +169,7 @@ namespace ClickVideoWpf
                 {
                     // 非 ClickVideo 格式，用文件名填充
                     txtName.Text = Path.GetFileNameWithoutExtension(file);
+                    currentDpi = -1;
                     SetClickValue(1);
                     txtOffX.Text = "0"; txtOffY.Text = "0"; txtWait.Text = "5"; txtKeyword.Text = "0";
                 }
