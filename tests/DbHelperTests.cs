@@ -23,6 +23,8 @@ namespace ClickVideoWpf.Tests
             Assert.Equal(DbHelper.HashPassword("secret", u), r.Hash);
             Assert.NotEqual(DbHelper.HashPassword("wrong", u), r.Hash);
             Assert.Null(DbHelper.Login(NewName()));
+            Assert.Equal("f6288c777a481fdeaface769beb85ede2c35f79da17b0c341b7bcf751343614f",
+                         DbHelper.HashPassword("secret", "alice"));
         }
 
         [Fact]
