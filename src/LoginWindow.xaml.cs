@@ -71,6 +71,8 @@ namespace ClickVideoWpf
         {
             string u = txtUser.Text.Trim();
             string p = txtPwd.Password.Trim();
+            // 登录提示恢复为红色
+            lblStatus.Foreground = Brushes.Red;
             if (string.IsNullOrEmpty(u) || string.IsNullOrEmpty(p))
             {
                 lblStatus.Text = "请输入用户名和密码";
