@@ -51,7 +51,7 @@ namespace ClickVideoWpf
 
             List<double> scales = BuildScales(currentDpi, capturedDpi);
 
-            int hStride, nStride;
+            int hStride;
             byte[] hayGray = ToGray(haystack, out hStride);   // 每张图只转一次灰度
             int hayW = haystack.Width, hayH = haystack.Height;
 
