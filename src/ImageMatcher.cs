@@ -62,8 +62,8 @@ namespace ClickVideoWpf
 
             // —— 图像金字塔：L1 固定 2×2 缩小，粗扫描在 L1 上做 ——
             // 各尺度模板在 L1 上的尺寸不同，L1 模板过小的尺度逐个回退全分辨率路径。
-            int lStride, lW, lH;
-            byte[] hayL1 = DownsampleGray(hayGray, hStride, hayW, hayH, out lStride, out lW, out lH);
+            int hayL1Stride, hayL1W, hayL1H;
+            byte[] hayL1 = DownsampleGray(hayGray, hStride, hayW, hayH, out hayL1Stride, out hayL1W, out hayL1H);
 
             foreach (double s in scales)
             {
@@ -75,17 +75,17 @@ namespace ClickVideoWpf
 
                 int nStrideS;
                 byte[] nGray = ToGray(scaled, out nStrideS);
-                int l1Stride, l1W, l1H;
+                int needL1Stride, needL1W, needL1H;
                 byte[] needL1 = DownsampleGray(nGray, nStrideS, scaled.Width, scaled.Height,
-                                               out l1Stride, out l1W, out l1H);
+                                               out needL1Stride, out needL1W, out needL1H);
 
                 double sc;
                 string nt;
                 Point? pt;
-                if (l1W >= 2 && l1H >= 2)
+                if (needL1W >= 2 && needL1H >= 2)
                 {
                     // 在 L1 上粗扫描取候选，再回到全分辨率精修
-                    var cands = CoarseScan(hayL1, lStride, lW, lH, needL1, l1Stride, l1W, l1H, CandidateCount);
+                    var cands = CoarseScan(hayL1, hayL1Stride, hayL1W, hayL1H, needL1, needL1Stride, needL1W, needL1H, CandidateCount);
                     pt = RefineCandidates(hayGray, hStride, hayW, hayH,
                                           nGray, nStrideS, scaled.Width, scaled.Height,
                                           cands, out sc, out nt);
