@@ -209,10 +209,10 @@ namespace ClickVideoWpf
         }
 
         /// <summary>L1 粗扫描：以步长 2 子采样计算 SAD，保留最优 topK（按 SAD 升序）；返回坐标在 L1 单位。</summary>
-        private static unsafe List<(int, int)> CoarseScan(byte[] hay, int hStride, int hayW, int hayH,
+        private static unsafe List<(int X, int Y)> CoarseScan(byte[] hay, int hStride, int hayW, int hayH,
                                                           byte[] ndl, int nStride, int nW, int nH, int topK)
         {
-            var result = new List<(int, int)>();
+            var result = new List<(int X, int Y)>();
             if (nW < 2 || nH < 2 || nW > hayW || nH > hayH) return result;
 
             int maxX = hayW - nW;
@@ -273,7 +273,7 @@ namespace ClickVideoWpf
         /// 取最优作为本尺度得分；去重避免相近候选的窗口重复计算。</summary>
         private static unsafe Point? RefineCandidates(byte[] hay, int hStride, int hayW, int hayH,
                                                       byte[] ndl, int nStride, int nW, int nH,
-                                                      List<(int, int)> cands, out double bestScore, out string note)
+                                                      List<(int X, int Y)> cands, out double bestScore, out string note)
         {
             bestScore = 0;
             note = null;
@@ -303,8 +303,8 @@ namespace ClickVideoWpf
 
                 foreach (var cand in cands)
                 {
-                    int cx0 = cand.Item1 * 2;   // L1 → 精扫坐标系
-                    int cy0 = cand.Item2 * 2;
+                    int cx0 = cand.X * 2;   // L1 → 精扫坐标系
+                    int cy0 = cand.Y * 2;
                     int key = (((cx0 >> 2) << 16) ^ (cy0 >> 2));   // 同一 4×4 区域的候选 key 相同
                     if (!evaluated.Add(key)) continue;
 
